@@ -17,7 +17,7 @@ namespace ParentGate.App;
 /// </summary>
 public partial class RequestWindow : Window
 {
-    private static readonly string[] AllowedExtensions = [".exe", ".msi", ".bat", ".cmd", ".ps1"];
+    internal static readonly string[] AllowedExtensions = [".exe", ".msi", ".bat", ".cmd", ".ps1"];
 
     private readonly CancellationTokenSource _cts = new();
     private readonly DispatcherTimer _countdown = new() { Interval = TimeSpan.FromSeconds(1) };
@@ -174,7 +174,7 @@ public partial class RequestWindow : Window
         ArgsBox.Text = args;
     }
 
-    private static bool TryResolveShortcut(string link, out string target, out string args)
+    internal static bool TryResolveShortcut(string link, out string target, out string args)
     {
         target = args = "";
         try
@@ -517,7 +517,7 @@ public partial class RequestWindow : Window
         if (_client is not null) await _client.DisposeAsync();
     }
 
-    private static ImageSource? ExtractIcon(string path)
+    internal static ImageSource? ExtractIcon(string path)
     {
         try
         {
