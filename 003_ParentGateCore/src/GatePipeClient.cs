@@ -50,18 +50,8 @@ public sealed class GatePipeClient : IAsyncDisposable
 	public async Task<IpcReply?> ReadAsync(CancellationToken ct = default(CancellationToken))
 	{
 		StreamReader reader = _reader ?? throw new InvalidOperationException("Not connected.");
-		while (true)
-		{
-			string? line = await reader.ReadLineAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
-			if (line == null)
-			{
-				return null;
-			}
-			if (line.Length > 0)
-			{
-				return Json.Deserialize<IpcReply>(line);
-			}
-		}
+		string? line = await reader.ReadLineAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+		return line == null ? null : Json.Deserialize<IpcReply>(line);
 	}
 
 	/// <summary>Sends a request and returns its reply, past any status messages that come first.</summary>
