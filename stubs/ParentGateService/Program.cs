@@ -21,6 +21,7 @@ namespace ParentGate.ServiceStandIn;
 static class Program
 {
     const int OfflineAttempts = 3;
+    const string Commands = "  approve ID [name]    deny ID [reason…]";
 
     static readonly object Gate = new();
     static readonly byte[] OfflineKey = RandomNumberGenerator.GetBytes(32);
@@ -55,11 +56,11 @@ static class Program
 
         _ = Task.Run(AcceptAsync);
         Console.WriteLine($"ParentGate service stand-in: listening on pipe \"{Protocol.PipeName}\". This console is the parent's phone:");
-        Console.WriteLine("  approve ID [name]    deny ID [reason…]");
+        Console.WriteLine(Commands);
         while (Console.ReadLine() is { } line)
         {
             var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length < 2 || words[0] is not ("approve" or "deny")) { if (words.Length > 0) Console.WriteLine("  approve ID [name]    deny ID [reason…]"); continue; }
+            if (words.Length < 2 || words[0] is not ("approve" or "deny")) { if (words.Length > 0) Console.WriteLine(Commands); continue; }
             Request? request;
             lock (Gate) request = Requests.GetValueOrDefault(words[1]);
             if (request is null || request.State is not null) { Console.WriteLine($"  No request {words[1]} is waiting."); continue; }
@@ -143,6 +144,7 @@ static class Program
         if (_phonesPaired == 0) { client.Send(Refused("No parent phone is set up yet.")); return; }
         if (DateTime.Now < _quietUntil) { client.Send(Refused($"Quiet time until {_quietUntil:HH:mm} — you can ask again then.")); return; }
 
+        var expiresAt = UnixTime.NowMs + (long)_lifetime.TotalMilliseconds;
         Request request;
         lock (Gate)
         {
@@ -154,14 +156,13 @@ static class Program
                 User = client.User, Owner = client, Info = info, Reason = message.Reason ?? "",
                 WorkingDir = message.WorkingDir, At = DateTimeOffset.Now,
                 Challenge = RandomNumberGenerator.GetInt32(100_000_000).ToString("D8"),
-                ExpiresAt = UnixTime.NowMs + (long)_lifetime.TotalMilliseconds,
             };
             Requests[request.Id] = request;
         }
         client.Send(new IpcReply
         {
             Ok = true, Id = request.Id, Request = info, PhonesOnline = _phonesOnline,
-            Challenge = request.Challenge, ExpiresAt = request.ExpiresAt,
+            Challenge = request.Challenge, ExpiresAt = expiresAt,
         });
         Console.WriteLine();
         Console.WriteLine($"  Request {request.Id} from {request.User}: {info.Summary}");
@@ -233,13 +234,13 @@ static class Program
         return start;
     }
 
-    /// <summary>Ends a request once: the last status to its asker, and a line in the history.</summary>
+    /// <summary>Ends a request once: the last status to its asker, and a line in the history.
+    /// Launched and failed follow approval; denied, expired and cancelled end a request still waiting.</summary>
     static void Finish(Request request, string state, string by, string detail)
     {
         lock (Gate)
         {
-            if (request.State is not (null or RequestStates.Approved)) return;
-            if (state == RequestStates.Expired && request.State is not null) return;
+            if (request.State != (state is RequestStates.Launched or RequestStates.Failed ? RequestStates.Approved : null)) return;
             request.State = state;
             History.Add(new HistoryEntry
             {
@@ -279,7 +280,6 @@ static class Program
         public required RequestInfo Info;
         public required string? WorkingDir;
         public required DateTimeOffset At;
-        public required long ExpiresAt;
         public string? State;   // null while waiting for a parent
         public int AttemptsLeft = OfflineAttempts;
     }
