@@ -118,6 +118,21 @@ public sealed class AskAdminTests : IDisposable
     }
 
     [Fact]
+    public void Ctrl_C_cancels_the_waiting_request_and_exits_2()
+    {
+        var service = Service();
+        var askadmin = AskAdmin("--cmd", "echo", "hi");
+        var id = NewRequestId(service);
+        askadmin.WaitFor("Ctrl\\+C to cancel");
+
+        Process.Start("kill", ["-INT", askadmin.Process.Id.ToString()]).WaitForExit();
+
+        Assert.Equal(2, askadmin.Exit());
+        Assert.Contains("Cancelled.", askadmin.Text);
+        service.WaitFor($"Request {id}: cancelled");
+    }
+
+    [Fact]
     public void A_second_request_while_one_waits_is_refused_and_the_first_expires()
     {
         Service("--lifetime", "8");
