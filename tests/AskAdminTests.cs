@@ -81,12 +81,12 @@ public sealed class AskAdminTests : IDisposable
         File.WriteAllText(script, "#!/bin/sh\necho \"$1\" > \"$2\"\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-        var askadmin = AskAdmin("--reason", "homework", script, "two words", made);
+        var askadmin = AskAdmin("--reason", "homework", script, @"two words\", made);
         service.Type($"approve {NewRequestId(service)} Mum");
 
         Assert.Equal(0, askadmin.Exit());
         Assert.Contains("Approved by Mum", askadmin.Text);
-        Assert.Equal("two words\n", File.ReadAllText(made));
+        Assert.Equal("two words\\\n", File.ReadAllText(made));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using ParentGate.Core;
 
 // askadmin — ask a parent to approve running something as administrator.
@@ -149,5 +150,5 @@ static class Program
 
     /// <summary>Quote an argument only when it needs it, for a paper trail that copies back to a terminal.</summary>
     internal static string Quote(string arg) =>
-        arg.Length > 0 && !arg.Any(char.IsWhiteSpace) ? arg : "\"" + arg.Replace("\"", "\\\"") + "\"";
+        arg.Length > 0 && !arg.Any(char.IsWhiteSpace) ? arg : "\"" + Regex.Replace(arg, @"(\\+)(?=""|\z)", "$1$1").Replace("\"", "\\\"") + "\"";
 }
