@@ -42,7 +42,7 @@ public sealed class UpdateCheck
 	private readonly string? _downloadBase;
 
 	public UpdateCheck(Func<Uri, CancellationToken, Task<byte[]?>> fetch)
-		: this(fetch, "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEdPHHuHalsXdW1MkLs7ac88uuWUPLFYPZ0U6Wn8UwRKgey6EwJ9vI7pnUtSb51j2KQS+q9nDkjikehcUR5SFULQ==".Length == 0 ? null : Convert.FromBase64String("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEdPHHuHalsXdW1MkLs7ac88uuWUPLFYPZ0U6Wn8UwRKgey6EwJ9vI7pnUtSb51j2KQS+q9nDkjikehcUR5SFULQ=="), "https://downloads.example/parentgate/windows/")
+		: this(fetch, ManifestPublicKeySpki.Length == 0 ? null : Convert.FromBase64String(ManifestPublicKeySpki), DownloadBase)
 	{
 	}
 
@@ -78,7 +78,7 @@ public sealed class UpdateCheck
 				Log.Warn("Update check: the manifest's signature is missing or invalid; ignoring it.");
 				return null;
 			}
-			return Evaluate(currentVersion, global::System.Text.Encoding.UTF8.GetString(manifest).TrimStart(new char[1] { '\ufeff' }), _downloadBase);
+			return Evaluate(currentVersion, Encoding.UTF8.GetString(manifest).TrimStart('\ufeff'), _downloadBase);
 		}
 		catch (Exception ex)
 		{
@@ -91,19 +91,19 @@ public sealed class UpdateCheck
 	{
 		return new UriBuilder(manifestUri)
 		{
-			Path = manifestUri.AbsolutePath + ".sig"
+			Path = manifestUri.AbsolutePath + SignatureSuffix
 		}.Uri;
 	}
 
 	public static bool VerifySignature(byte[]? manifest, byte[]? signatureFile, byte[] publicKeySpki)
 	{
-		if (manifest == null || manifest.Length == 0 || manifest.Length > 65536 || signatureFile == null || signatureFile.Length == 0 || signatureFile.Length > 1024)
+		if (manifest == null || manifest.Length == 0 || manifest.Length > MaxManifestBytes || signatureFile == null || signatureFile.Length == 0 || signatureFile.Length > MaxSignatureFileBytes)
 		{
 			return false;
 		}
 		try
 		{
-			byte[] signature = Convert.FromBase64String(global::System.Text.Encoding.ASCII.GetString(signatureFile).Trim());
+			byte[] signature = Convert.FromBase64String(Encoding.ASCII.GetString(signatureFile).Trim());
 			using ECDsa ecdsa = ECDsa.Create();
 			ecdsa.ImportSubjectPublicKeyInfo(publicKeySpki, out var bytesRead);
 			if (bytesRead != publicKeySpki.Length || ecdsa.KeySize != 256)
